@@ -177,7 +177,7 @@ public class ClientDownloadService
         var manifestPath = Path.Combine(installDir, LocalManifestName);
         var manifest = new LocalManifest
         {
-            SourceUrl = "https://downloads.example/files/client/",
+            SourceUrl = ServerConfig.ClientFilesUrl,
             InstallDir = "",
             Files = files.Values.ToList(),
         };
@@ -217,7 +217,7 @@ public class ClientDownloadService
         HashSet<string> patchFiles;
         try
         {
-            var patchJsonc = await _http.GetStringAsync("https://downloads.example/files/client/" + PatchFilesName, cancel);
+            var patchJsonc = await _http.GetStringAsync(ServerConfig.ClientFilesUrl + PatchFilesName, cancel);
             patchFiles = ParsePatchFilesJsonc(patchJsonc);
         }
         catch
@@ -559,7 +559,7 @@ public class ClientDownloadService
         var patchFiles = new HashSet<string>();
         try
         {
-            var patchJsonc = await _http.GetStringAsync("https://downloads.example/files/client/" + PatchFilesName, cancel);
+            var patchJsonc = await _http.GetStringAsync(ServerConfig.ClientFilesUrl + PatchFilesName, cancel);
             patchFiles = ParsePatchFilesJsonc(patchJsonc);
         }
         catch { }
@@ -694,7 +694,7 @@ public class ClientDownloadService
             Directory.CreateDirectory(localDir);
 
         var tmpPath = localPath + ".tmp";
-        var fileUrl = "https://downloads.example/files/client/" + file.Path.Replace('\\', '/');
+        var fileUrl = ServerConfig.ClientFilesUrl + file.Path.Replace('\\', '/');
         long reportedBytes = Interlocked.Read(ref counters.DownloadedBytes);
         var throttle = Stopwatch.StartNew();
         var hash = await DownloadToFileAsync(fileUrl, tmpPath, cancel, onBytesReceived: delta =>
@@ -896,7 +896,7 @@ public class ClientDownloadService
         List<string> patchPaths;
         try
         {
-            var jsonc = await _http.GetStringAsync("https://downloads.example/files/client/" + PatchFilesName, cancel);
+            var jsonc = await _http.GetStringAsync(ServerConfig.ClientFilesUrl + PatchFilesName, cancel);
             patchPaths = ParsePatchFilesJsonc(jsonc).ToList();
         }
         catch
@@ -973,7 +973,7 @@ public class ClientDownloadService
             await semaphore.WaitAsync(cancel);
             try
             {
-                var fileUrl = "https://downloads.example/files/client/" + path.Replace('\\', '/');
+                var fileUrl = ServerConfig.ClientFilesUrl + path.Replace('\\', '/');
                 var headReq = new HttpRequestMessage(HttpMethod.Head, fileUrl);
                 var headResp = await _http.SendAsync(headReq, cancel);
                 if (headResp.Content.Headers.LastModified is { } lastModified)
@@ -1082,7 +1082,7 @@ public class ClientDownloadService
         // HEAD request for the launcher exe
         try
         {
-            var req = new HttpRequestMessage(HttpMethod.Head, "https://downloads.example/files/DDO_Launcher.exe");
+            var req = new HttpRequestMessage(HttpMethod.Head, ServerConfig.LauncherDownloadUrl);
             var resp = await _http.SendAsync(req, cancel);
 
             if (resp.Content.Headers.LastModified is { } lastMod)
@@ -1111,7 +1111,7 @@ public class ClientDownloadService
         using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cancel, timeoutCts.Token);
         var effectiveCancel = linkedCts.Token;
 
-        var remoteUrl = "https://downloads.example/files/DDO_Launcher.exe";
+        var remoteUrl = ServerConfig.LauncherDownloadUrl;
 
         using var response = await _http.GetAsync(remoteUrl, HttpCompletionOption.ResponseHeadersRead, effectiveCancel);
         response.EnsureSuccessStatusCode();

@@ -103,7 +103,7 @@ public sealed class ClientFileLister(HttpClient http)
                              $"in {walkWatch.Elapsed.TotalMilliseconds:F0} ms");
             return new FileManifest
             {
-                SourceUrl = "https://sytenor.example/files/client/",
+                SourceUrl = ServerConfig.ClientFilesUrl,
                 Files = files,
             };
         }
@@ -142,7 +142,7 @@ public sealed class ClientFileLister(HttpClient http)
         string body;
         try
         {
-            using var response = await http.GetAsync("https://sytenor.example/files/client/filelist.json", cancel);
+            using var response = await http.GetAsync(ServerConfig.ClientFilesUrl + ManifestName, cancel);
             if (!response.IsSuccessStatusCode)
                 return new ManifestFetch(null, $"manifest returned HTTP {(int)response.StatusCode}");
             body = await response.Content.ReadAsStringAsync(cancel);
@@ -192,7 +192,7 @@ public sealed class ClientFileLister(HttpClient http)
     /// <summary>Breadth-first over the listing, up to <see cref="DirectoryConcurrency"/> folders at a time.</summary>
     private async Task<List<FileEntry>> WalkAsync(IProgress<string>? status, CancellationToken cancel)
     {
-        const string baseUrl = "https://sytenor.example/files/client/";
+        const string baseUrl = ServerConfig.ClientFilesUrl;
         var allFiles = new List<FileEntry>();
         // The root is marked visited from the start. Folders differing only in case count as one,
         // and each is queued at most once.

@@ -25,7 +25,7 @@ public class NewsService
     {
         try
         {
-            var jsonResponse = await _http.GetStringAsync("https://sytenor.example/api/news");
+            var jsonResponse = await _http.GetStringAsync(ServerConfig.NewsApiUrl);
 
             // Case-insensitive so camelCase JSON keys still bind to the NewsItem properties.
             var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };

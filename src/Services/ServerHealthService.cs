@@ -35,7 +35,7 @@ public class ServerHealthService
             try
             {
                 // The token also aborts a request still in flight when polling stops.
-                var json = await _http.GetStringAsync("https://sytenor.example/rpc/status", token);
+                var json = await _http.GetStringAsync(ServerConfig.ServerStatusUrl, token);
                 var statuses = JsonSerializer.Deserialize<List<ServerStatus>>(json);
 
                 if (statuses != null)

@@ -397,10 +397,10 @@ namespace DDO_Launcher.ViewModels
             {
                 NewsCards.Clear();
                 NewsCards.Add(new CarouselItem(
-                    newsDate: DateTime.Now.ToString("MMMM dd, yyyy"),
+                    date: DateTime.Now.ToString("MMMM dd, yyyy"),
                     title: "Welcome to SyteNor",
                     body: "Download the client and join the adventure.",
-                    readMore: "",
+                    imageUrl: "",
                     newsUrl: "https://game-server.example/"));
             }
 
@@ -419,7 +419,7 @@ namespace DDO_Launcher.ViewModels
 
         private static void OpenWebsite()
         {
-            try { Process.Start(new ProcessStartInfo("https://game-server.example") { UseShellExecute = true }); } catch { }
+            try { Process.Start(new ProcessStartInfo(ServerConfig.DLBaseUrl) { UseShellExecute = true }); } catch { }
         }
 
         private async Task VerifyAndDownloadClientAsync()
@@ -438,7 +438,7 @@ namespace DDO_Launcher.ViewModels
             try
             {
                 var downloadedFiles = await ClientDownloadService.VerifyAndDownloadAsync(
-                    installDir, progress, ct, nextSyncTimestamp: ClientDownloadService.ParseSyncTimestamp(AppSettings.LastSyncTimestamp));
+                    installDir, progress, ct, lastSyncUtc: ClientDownloadService.ParseSyncTimestamp(AppSettings.LastSyncTimestamp));
                 IsClientReady = true;
                 Interlocked.Increment(ref _updateCheckGeneration);
                 var max = ClientDownloadService.CachedMaxLastModified is { } ts ? ts : DateTime.UtcNow;
@@ -696,7 +696,7 @@ namespace DDO_Launcher.ViewModels
             var content = new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
             try
             {
-                var resp = await _http.PostAsync("http://game-server.example:52099/api/account", content);
+                var resp = await _http.PostAsync("http://" + ServerConfig.DLIP + ":" + ServerConfig.DLPort + ServerConfig.AccountApiPath, content);
                 var json = await resp.Content.ReadAsStringAsync();
                 var result = JsonSerializer.Deserialize<ServerResponse>(json);
 
@@ -746,7 +746,7 @@ namespace DDO_Launcher.ViewModels
             var content = new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
             try
             {
-                var resp = await _http.PostAsync("http://game-server.example:52099/api/account", content);
+                var resp = await _http.PostAsync("http://" + ServerConfig.DLIP + ":" + ServerConfig.DLPort + ServerConfig.AccountApiPath, content);
                 var json = await resp.Content.ReadAsStringAsync();
                 var result = JsonSerializer.Deserialize<ServerResponse>(json);
 
@@ -861,7 +861,7 @@ namespace DDO_Launcher.ViewModels
                 {
                     FileName = exe,
                     WorkingDirectory = InstallPath,
-                    Arguments = $" addr=game-server.example port=52100 token={token} DL=http://game-server.example:52099/win/ LVer=03.04.003.20181115.0 RVer=3040008",
+                    Arguments = $" addr={ServerConfig.LobbyIP} port={ServerConfig.LPort} token={token} DL=http://{ServerConfig.DLIP}:{ServerConfig.DLPort}{ServerConfig.DownloadWinPath} LVer=03.04.003.20181115.0 RVer=3040008",
                     UseShellExecute = false,
                     EnvironmentVariables = { ["__COMPAT_LAYER"] = "RUNASINVOKER" },
                 };
