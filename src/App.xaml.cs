@@ -56,6 +56,8 @@ public partial class App : Application
                 "SyteNor Launcher - Error",
                 MessageBoxButton.OK,
                 MessageBoxImage.Error);
+            // With no window ever shown, nothing else would end the application.
+            Shutdown(1);
         }
     }
 }

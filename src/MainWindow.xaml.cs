@@ -72,8 +72,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Credentials are written to AppSettings only when RegisterAsync completes without throwing.
-    /// Any exception keeps the user on step 1 with a generic message.
+    /// Credentials are written to AppSettings only when RegisterAsync returns true. A false result
+    /// keeps the user on step 1 with its reason; any exception, with a generic message.
     /// </summary>
     private async void SetupStep1_Next(object sender, RoutedEventArgs e)
     {
@@ -91,7 +91,12 @@ public partial class MainWindow : Window
         SetupError.Visibility = Visibility.Collapsed;
         try
         {
-            await _vm.RegisterAsync(account, password, email);
+            if (!await _vm.RegisterAsync(account, password, email))
+            {
+                SetupError.Text = _vm.LoginStatus;
+                SetupError.Visibility = Visibility.Visible;
+                return;
+            }
             AppSettings.AccountText = account;
             AppSettings.PasswordText = password;
             AppSettings.EmailText = email;

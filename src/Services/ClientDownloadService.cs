@@ -356,11 +356,11 @@ public class ClientDownloadService
                         total += 1;
                         alreadyOkBytes += localFileInfo.Length;
                     }
-                    else if (!justInstalled && cachedEntry != null
-                        && localFileInfo.Length == cachedEntry.Size)
+                    else if (!justInstalled && (cachedEntry == null
+                        || localFileInfo.Length == cachedEntry.Size))
                     {
                         // Server changed since last sync and the local file still
-                        // matches our record — download the new version.
+                        // matches our record, or has none — download the new version.
                         downloadList.Add(file);
                     }
                     else
@@ -901,8 +901,10 @@ public class ClientDownloadService
         }
         catch
         {
-            // Can't load patch-files.jsonc — treat as update available
-            return _cachedUpdateResult = new CheckForUpdatesResult { NeedsUpdate = true, NewerPatchPaths = new HashSet<string>() };
+            // Can't load patch-files.jsonc — treat as update available, and cache no result so
+            // the update downloads every patch file
+            _cachedUpdateResult = null;
+            return new CheckForUpdatesResult { NeedsUpdate = true, NewerPatchPaths = new HashSet<string>() };
         }
 
         if (patchPaths.Count == 0)
@@ -974,9 +976,9 @@ public class ClientDownloadService
             try
             {
                 var fileUrl = ServerConfig.ClientFilesUrl + path.Replace('\\', '/');
-                var headReq = new HttpRequestMessage(HttpMethod.Head, fileUrl);
-                var headResp = await _http.SendAsync(headReq, cancel);
-                if (headResp.Content.Headers.LastModified is { } lastModified)
+                using var headReq = new HttpRequestMessage(HttpMethod.Head, fileUrl);
+                using var headResp = await _http.SendAsync(headReq, cancel);
+                if (headResp.IsSuccessStatusCode && headResp.Content.Headers.LastModified is { } lastModified)
                 {
                     var utcLastModified = lastModified.UtcDateTime;
                     var fileTicks = utcLastModified.Ticks;
@@ -991,6 +993,11 @@ public class ClientDownloadService
 
                     if (neverSynced || utcLastModified > lastSync)
                         newerPaths.Add(path);
+                }
+                else
+                {
+                    // No usable date: treated as newer, as an unreachable file is below.
+                    newerPaths.Add(path);
                 }
             }
             catch
@@ -1082,8 +1089,8 @@ public class ClientDownloadService
         // HEAD request for the launcher exe
         try
         {
-            var req = new HttpRequestMessage(HttpMethod.Head, ServerConfig.LauncherDownloadUrl);
-            var resp = await _http.SendAsync(req, cancel);
+            using var req = new HttpRequestMessage(HttpMethod.Head, ServerConfig.LauncherDownloadUrl);
+            using var resp = await _http.SendAsync(req, cancel);
 
             if (resp.Content.Headers.LastModified is { } lastMod)
             {

@@ -147,10 +147,10 @@ public sealed class ClientFileLister(HttpClient http)
                 return new ManifestFetch(null, $"manifest returned HTTP {(int)response.StatusCode}");
             body = await response.Content.ReadAsStringAsync(cancel);
         }
-        catch (Exception e) when (e is not OperationCanceledException)
+        catch (Exception e) when (e is not OperationCanceledException || !cancel.IsCancellationRequested)
         {
-            // Cancellation is excluded from the catch, so it propagates instead of turning into a
-            // fallback to the walk.
+            // The caller's cancellation is excluded from the catch, so it propagates instead of
+            // turning into a fallback to the walk; a timed-out request falls back like any failure.
             return new ManifestFetch(null, "manifest unreachable: " + e.Message);
         }
 
@@ -249,18 +249,25 @@ public sealed class ClientFileLister(HttpClient http)
     }
 
     /// <returns>The files and child-folder paths for one directory.</returns>
-    /// <exception cref="DirectoryListingUnavailableException">The server returned something other than a JSON listing.</exception>
+    /// <exception cref="DirectoryListingUnavailableException">The request failed or timed out, or the server returned something other than a JSON listing.</exception>
     private async Task<(List<FileEntry> Files, List<string> Folders)> ReadDirectoryAsync(
             string baseUrl, string directory, CancellationToken cancel)
     {
         // Folder paths end in "/", so "sub/" becomes ".../client/sub/".
         var url = baseUrl + directory;
         string body;
-        using (var response = await http.GetAsync(url, cancel))
+        try
         {
-            if (!response.IsSuccessStatusCode)
-                throw new DirectoryListingUnavailableException($"{url} returned HTTP {(int)response.StatusCode}");
-            body = await response.Content.ReadAsStringAsync(cancel);
+            using (var response = await http.GetAsync(url, cancel))
+            {
+                if (!response.IsSuccessStatusCode)
+                    throw new DirectoryListingUnavailableException($"{url} returned HTTP {(int)response.StatusCode}");
+                body = await response.Content.ReadAsStringAsync(cancel);
+            }
+        }
+        catch (Exception e) when (e is HttpRequestException || (e is OperationCanceledException && !cancel.IsCancellationRequested))
+        {
+            throw new DirectoryListingUnavailableException($"{url} unreachable: {e.Message}");
         }
 
         JsonDocument json;

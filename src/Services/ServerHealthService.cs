@@ -50,10 +50,10 @@ public class ServerHealthService
                     });
                 }
             }
-            catch (TaskCanceledException)
+            catch (TaskCanceledException) when (token.IsCancellationRequested)
             {
-                // Cancellation ends the loop; every other error is swallowed below and polling
-                // continues.
+                // Cancellation ends the loop; every other error, a timed-out request included, is
+                // swallowed below and polling continues.
                 break;
             }
             catch

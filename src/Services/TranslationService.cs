@@ -15,9 +15,9 @@ namespace DDO_Launcher.Services
 
         public async Task<Stream> DownloadTranslationAsync(string url)
         {
-            // ResponseHeadersRead lets the caller stream the body. The caller owns the returned
-            // stream.
-            var response = await _http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
+            // The whole body is read before this returns, so a broken download throws here. The
+            // caller owns the returned stream.
+            var response = await _http.GetAsync(url);
             response.EnsureSuccessStatusCode();
 
             // ToString keeps the surrounding quotes, which is the form CheckForUpdateAsync hands
@@ -25,7 +25,7 @@ namespace DDO_Launcher.Services
             var etag = response.Headers.ETag?.ToString();
             if (!string.IsNullOrEmpty(etag))
             {
-                // Saved as soon as the headers arrive, before any of the body is read.
+                // Saved only once the whole body has arrived.
                 AppSettings.InstalledTranslationPatchETag = etag;
                 AppSettings.Save();
             }
@@ -40,10 +40,10 @@ namespace DDO_Launcher.Services
 
             try
             {
-                var request = new HttpRequestMessage(HttpMethod.Get, url);
+                using var request = new HttpRequestMessage(HttpMethod.Get, url);
                 request.Headers.IfNoneMatch.Add(new System.Net.Http.Headers.EntityTagHeaderValue(etag));
                 
-                var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
+                using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
                 return response.StatusCode == System.Net.HttpStatusCode.NotModified;
             }
             catch

@@ -481,8 +481,10 @@ namespace DDO_Launcher.ViewModels
                     DownloadPercentText = "";
                     CurrentFileName = "";
                 }
-                _downloadCts?.Dispose();
-                _downloadCts = null;
+                cts.Dispose();
+                // A download started after this one was cancelled keeps its own token source.
+                if (_downloadCts == cts)
+                    _downloadCts = null;
             }
         }
 

@@ -84,6 +84,15 @@ public class ClientDownloadServiceTests
 
         server.Routes.Clear();
         await Assert.ThrowsAsync<DirectoryListingUnavailableException>(() => lister.ListAsync());
+
+        // A dropped connection or a timed-out request counts as a folder the server cannot list.
+        server.ServeClient(DateTime.UtcNow.AddHours(-2), (Exe, "exe-body", 8));
+        server.Routes[ServerConfig.ClientFilesUrl] = _ => throw new HttpRequestException("connection reset");
+        Assert.Equal(Exe, Assert.Single((await lister.ListAsync()).Files).Path);
+
+        server.Routes[ServerConfig.ClientFilesUrl + "filelist.json"] = server.Routes[ServerConfig.ClientFilesUrl] =
+            _ => throw new TaskCanceledException("timed out", new TimeoutException());
+        await Assert.ThrowsAsync<DirectoryListingUnavailableException>(() => lister.ListAsync());
     }
 
     [Fact]

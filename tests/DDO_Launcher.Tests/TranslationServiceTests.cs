@@ -33,6 +33,16 @@ public class TranslationServiceTests
         Assert.Equal("Index,Key\n", body.ReadToEnd());
         Assert.Equal("\"v2\"", AppSettings.InstalledTranslationPatchETag);
         Assert.True(await service.CheckForUpdateAsync(Url, AppSettings.InstalledTranslationPatchETag));
+
+        // A body that breaks off after the headers leaves the installed ETag as it was.
+        var broken = new FakeServer();
+        broken.Routes[Url] = _ => new HttpResponseMessage(HttpStatusCode.OK)
+        {
+            Content = new BrokenBody(),
+            Headers = { ETag = new System.Net.Http.Headers.EntityTagHeaderValue("\"v3\"") },
+        };
+        await Assert.ThrowsAnyAsync<Exception>(() => new TranslationService(broken.Client()).DownloadTranslationAsync(Url));
+        Assert.Equal("\"v2\"", AppSettings.InstalledTranslationPatchETag);
     }
 
     [Fact]
@@ -44,6 +54,18 @@ public class TranslationServiceTests
         Assert.False(await service.CheckForUpdateAsync(Url, ""));
         Assert.False(await service.CheckForUpdateAsync("https://translations.example/missing.csv", "\"v2\""));
         Assert.False(await new TranslationService(new HttpClient(new FailingHandler())).CheckForUpdateAsync(Url, "\"v2\""));
+    }
+
+    private sealed class BrokenBody : HttpContent
+    {
+        protected override Task SerializeToStreamAsync(Stream stream, TransportContext? context) =>
+            throw new IOException("connection reset");
+
+        protected override bool TryComputeLength(out long length)
+        {
+            length = 0;
+            return false;
+        }
     }
 
     private sealed class FailingHandler : HttpMessageHandler

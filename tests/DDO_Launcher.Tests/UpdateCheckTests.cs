@@ -46,6 +46,22 @@ public class UpdateCheckTests
         var result = await new ClientDownloadService(new FakeServer().Client()).CheckForUpdatesAsync(LastSync.ToString("O"));
 
         Assert.True(result.NeedsUpdate);
+
+        // The update that follows such a check downloads every patch file, present or not.
+        using var dir = new TempDir();
+        var server = PatchServer();
+        var patchList = server.Routes[ServerConfig.ClientFilesUrl + "patch-files.jsonc"];
+        server.Routes.Remove(ServerConfig.ClientFilesUrl + "patch-files.jsonc");
+        var service = new ClientDownloadService(server.Client());
+        Directory.CreateDirectory(dir.File("nativePC/rom"));
+        File.WriteAllText(dir.File("nativePC/rom/p2.arc"), "old p2");
+        await service.CheckForUpdatesAsync(LastSync.ToString("O"));
+        server.Routes[ServerConfig.ClientFilesUrl + "patch-files.jsonc"] = patchList;
+
+        var downloaded = await service.VerifyAndDownloadAsync(dir.Path, new Reports<Models.DownloadProgressReport>(), lastSyncUtc: LastSync);
+
+        Assert.Equal(new[] { "ddon/ddo.exe", P1, P2 }, downloaded.Order(StringComparer.Ordinal));
+        Assert.Equal("p2", File.ReadAllText(dir.File("nativePC/rom/p2.arc")));
     }
 
     [Fact]
