@@ -43,21 +43,19 @@ public class UpdateCheckTests
     [Fact]
     public async Task CheckForUpdates_NeedsUpdateWhenPatchListIsUnreachable()
     {
-        var result = await new ClientDownloadService(new FakeServer().Client()).CheckForUpdatesAsync(LastSync.ToString("O"));
-
-        Assert.True(result.NeedsUpdate);
-
-        // The update that follows such a check downloads every patch file, present or not.
         using var dir = new TempDir();
         var server = PatchServer();
-        var patchList = server.Routes[ServerConfig.ClientFilesUrl + "patch-files.jsonc"];
-        server.Routes.Remove(ServerConfig.ClientFilesUrl + "patch-files.jsonc");
+        const string PatchListUrl = ServerConfig.ClientFilesUrl + "patch-files.jsonc";
+        var patchList = server.Routes[PatchListUrl];
+        server.Routes.Remove(PatchListUrl);
         var service = new ClientDownloadService(server.Client());
         Directory.CreateDirectory(dir.File("nativePC/rom"));
         File.WriteAllText(dir.File("nativePC/rom/p2.arc"), "old p2");
-        await service.CheckForUpdatesAsync(LastSync.ToString("O"));
-        server.Routes[ServerConfig.ClientFilesUrl + "patch-files.jsonc"] = patchList;
 
+        Assert.True((await service.CheckForUpdatesAsync(LastSync.ToString("O"))).NeedsUpdate);
+
+        // The update that follows such a check downloads every patch file, present or not.
+        server.Routes[PatchListUrl] = patchList;
         var downloaded = await service.VerifyAndDownloadAsync(dir.Path, new Reports<Models.DownloadProgressReport>(), lastSyncUtc: LastSync);
 
         Assert.Equal(new[] { "ddon/ddo.exe", P1, P2 }, downloaded.Order(StringComparer.Ordinal));
