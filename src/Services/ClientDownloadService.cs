@@ -233,12 +233,12 @@ public class ClientDownloadService
         var localManifest = LoadLocalManifest(installDir);
 
         // Files that belong to installed mods — kept when the server has a newer version.
-        var justInstalledPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var modFilePaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         try
         {
             foreach (var mod in DDO_Launcher.Mods.ModStore.Enumerate(installDir))
                 foreach (var p in mod.Footprint)
-                    justInstalledPaths.Add(p);
+                    modFilePaths.Add(p);
         }
         catch { /* Mod store unreadable — proceed without protection. */ }
 
@@ -276,7 +276,7 @@ public class ClientDownloadService
             localManifest.TryGetValue(file.Path, out var cachedEntry);
 
             // Files installed by a mod are never overwritten with the server version.
-            var justInstalled = justInstalledPaths.Contains(ModStore.NormalizePath(file.Path));
+            var isModFile = modFilePaths.Contains(ModStore.NormalizePath(file.Path));
 
             if (patchFiles.Contains(file.Path))
             {
@@ -322,7 +322,7 @@ public class ClientDownloadService
                     // user edited since we downloaded them are kept; everything else
                     // is re-downloaded.
                     // ------------------------------------------------------------------
-                    if (justInstalled || LooksLocallyModified(localPath, cachedEntry!))
+                    if (isModFile || LooksLocallyModified(localPath, cachedEntry!))
                     {
                         total += 1;
                         alreadyOkBytes += cachedEntry!.Size;
@@ -356,7 +356,7 @@ public class ClientDownloadService
                         total += 1;
                         alreadyOkBytes += localFileInfo.Length;
                     }
-                    else if (!justInstalled && (cachedEntry == null
+                    else if (!isModFile && (cachedEntry == null
                         || localFileInfo.Length == cachedEntry.Size))
                     {
                         // Server changed since last sync and the local file still
