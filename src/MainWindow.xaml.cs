@@ -389,7 +389,7 @@ public partial class MainWindow : Window
                 TranslationProgressModal.Visibility = Visibility.Collapsed;
 
                 TranslationFailedFilesList.Text = string.Join("\n",
-                    result.Select(f => { var name = System.IO.Path.GetFileName(f); return $"  • {name}"; }));
+                    result.Select(f => $"  • {Path.GetFileName(f)}"));
                 TranslationRetryModal.Visibility = Visibility.Visible;
             }
         }
@@ -443,7 +443,7 @@ public partial class MainWindow : Window
                 TranslationProgressModal.Visibility = Visibility.Collapsed;
 
                 TranslationFailedFilesList.Text = string.Join("\n",
-                    result.Select(f => { var name = System.IO.Path.GetFileName(f); return $"  • {name}"; }));
+                    result.Select(f => $"  • {Path.GetFileName(f)}"));
                 TranslationRetryModal.Visibility = Visibility.Visible;
             }
         }

@@ -236,7 +236,7 @@ public class ClientDownloadService
         var modFilePaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         try
         {
-            foreach (var mod in DDO_Launcher.Mods.ModStore.Enumerate(installDir))
+            foreach (var mod in ModStore.Enumerate(installDir))
                 foreach (var p in mod.Footprint)
                     modFilePaths.Add(p);
         }
@@ -446,7 +446,7 @@ public class ClientDownloadService
 
         // ---- Report initial figures ----
         var totalFiles = manifest.Files.Count + remainingPatch.Count;
-        var totalBytes = alreadyOkBytes + downloadList.Where(f => f.Size > 0).Sum(f => (long)f.Size);
+        var totalBytes = alreadyOkBytes + downloadList.Where(f => f.Size > 0).Sum(f => f.Size);
 
         progress.Report(new DownloadProgressReport
         {
@@ -568,8 +568,7 @@ public class ClientDownloadService
         var fileLookup = new Dictionary<string, FileEntry>(StringComparer.OrdinalIgnoreCase);
         foreach (var entry in manifest.Files)
         {
-            var rp = StripInstallPrefix(entry.Path);
-            fileLookup[rp] = entry;
+            fileLookup[StripInstallPrefix(entry.Path)] = entry;
         }
 
         var localManifest = LoadLocalManifest(installDir);
@@ -1118,9 +1117,7 @@ public class ClientDownloadService
         using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cancel, timeoutCts.Token);
         var effectiveCancel = linkedCts.Token;
 
-        var remoteUrl = ServerConfig.LauncherDownloadUrl;
-
-        using var response = await _http.GetAsync(remoteUrl, HttpCompletionOption.ResponseHeadersRead, effectiveCancel);
+        using var response = await _http.GetAsync(ServerConfig.LauncherDownloadUrl, HttpCompletionOption.ResponseHeadersRead, effectiveCancel);
         response.EnsureSuccessStatusCode();
 
         var totalBytes = response.Content.Headers.ContentLength ?? -1;

@@ -528,7 +528,6 @@ namespace DDO_Launcher.ViewModels
                 .Where(p => p.EndsWith(".arc", StringComparison.OrdinalIgnoreCase))
                 .Select(p => Path.GetFileName(p))
                 .Where(n => !string.IsNullOrEmpty(n))
-                .Select(n => (string?)n)
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
             if (downloadedArcNames.Count == 0) return;
