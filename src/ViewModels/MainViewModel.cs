@@ -869,7 +869,7 @@ namespace DDO_Launcher.ViewModels
                 Process.Start(psi);
                 Application.Current.Shutdown();
             }
-            catch (System.ComponentModel.Win32Exception exe) when (exe.NativeErrorCode == 2)
+            catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 2)
             {
                 System.Windows.MessageBox.Show($"Launcher couldn't find ddo.exe in:\n{InstallPath}\n\nMake sure the game is installed there.",
                     "Error", MessageBoxButton.OK, MessageBoxImage.Error);
