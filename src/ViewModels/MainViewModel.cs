@@ -618,9 +618,8 @@ namespace DDO_Launcher.ViewModels
             _isPatchingInProgress = true;
             try
             {
-                Action<string> status = msg => ModsStatusText = msg;
                 ModsStatusText = "Re-applying mods…";
-                var count = await ReapplyModsToDownloadedArcsAsync(new List<string>(), ResolveInstallDirectory(), force: true, status: status);
+                var count = await ReapplyModsToDownloadedArcsAsync(new List<string>(), ResolveInstallDirectory(), force: true, status: msg => ModsStatusText = msg);
                 ModsStatusText = count == 0 ? "No mods to re-apply." : $"Re-applied {count} mod(s).";
             }
             finally
